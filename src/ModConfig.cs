@@ -5,7 +5,7 @@ namespace ATS_ImperialLogistics
     /// <summary>
     /// BepInEx config entries grouped into clearly organized sections for the player.
     /// </summary>
-    public static class ModConfig
+    public static partial class ModConfig
     {
         // 1. Supply Chains
         public static ConfigEntry<bool> EnableSmartSupplyChains;

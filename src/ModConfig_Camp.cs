@@ -2,17 +2,8 @@ using BepInEx.Configuration;
 
 namespace ATS_ImperialLogistics
 {
-    public partial class ModConfig
+    public static partial class ModConfig
     {
-        public static ConfigEntry<bool> EnableCampAutoMove;
-        public static ConfigEntry<bool> NotifyOnCampAutoMove;
-
-        public static ConfigEntry<int> WoodcutterAutoMoveBuildPacks;
-        public static ConfigEntry<int> GathererAutoMoveBuildPacks;
-        public static ConfigEntry<int> CampCartUpgradeTradePacks;
-        public static ConfigEntry<int> CampCartUpgradeWildfireEssence;
-        public static ConfigEntry<float> WoodcutterFringeRelocateRatio;
-
         /// <summary>
         /// Binds every camp setting under the "Camps" section. It must run before Tick or the dock
         /// reads any .Value, because these static entries stay null until then.

@@ -17,7 +17,7 @@ namespace ATS_ImperialLogistics.Roads
     public static class ImperialHighwayManager
     {
         public const string HighwayShortName = "Imperial_Highway";
-        public static readonly string HighwayModelName = $"{Plugin.GUID}_{HighwayShortName}";
+        public static readonly string HighwayModelName = $"{Plugin.PluginGuid}_{HighwayShortName}";
 
         private static RoadModel _highwayModel;
         private static RoadModel _reinforcedRoadRef;
