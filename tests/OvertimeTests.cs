@@ -294,6 +294,7 @@ namespace ATS_ImperialLogistics.Tests
             s.Orders.CompleteOrder(Wave(s, 1));
             s.Orders.CompleteOrder(Wave(s, 2));
             var desc = menu.GetAbandonPopupDesc();
+            Assert.StartsWith("Leave this settlement?\n", desc);
             Assert.Contains("Imperial Overtime — 2/4 Charters (1.00x Difficulty)", desc);
             Assert.Contains("Citadel Banked:</b> +22 Food, +3 Machinery, +40 XP (+1 Lv)", desc);
             Assert.Contains("Cycle Boons:</b> +1 Embarkation Pt", desc);

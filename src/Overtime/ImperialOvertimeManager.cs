@@ -1395,7 +1395,7 @@ namespace ATS_ImperialLogistics.Overtime
             }
             overtimeStr += $"</size>";
 
-            return overtimeStr;
+            return vanillaDesc + "\n" + overtimeStr;
         }
 
         public static void FlushOvertimeOnMoveOn()
