@@ -12,8 +12,10 @@ namespace Eremite.Buildings
     public class BuildingModel : SO
     {
         public LocaText displayName;
+#pragma warning disable CS0649, CS0169 // The plug-in reads and sets these by reflection.
         private LocaText description;
         private int order;
+#pragma warning restore CS0649, CS0169
         public Sprite icon;
         public BuildingModel replaces;
         public bool isActive = true, isInShop, canBePicked = true, initiallyEssential;
@@ -79,7 +81,6 @@ namespace Eremite.Buildings
 
     public class WorkshopState
     {
-        public int id;
         public List<WorkshopRecipeState> recipes = new List<WorkshopRecipeState>();
         public List<WorkshopProductionState> production = new List<WorkshopProductionState>();
     }
@@ -88,7 +89,7 @@ namespace Eremite.Buildings
     public class CampState { public CampMode mode; public List<RecipeState> recipes = new List<RecipeState>(); }
     public class GathererHutState { public List<RecipeState> recipes = new List<RecipeState>(); }
     public class StorageState { public int extraRange; }
-    public class RoadState { public string model; public Vector2Int field; }
+    public class RoadState { public string model; }
 
     public class BuildingState { public bool finished = true, isSleeping, lifted; }
     public class UpgradableState { public int workersExtraCapacity; public float productionRateBonus; }
@@ -154,7 +155,6 @@ namespace Eremite.Buildings
         public Workshop(WorkshopModel model) : base(model)
         {
             this.model = model;
-            state.id = Id;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -241,7 +241,6 @@ namespace Eremite.Model.Orders
     {
         public int amount;
         public float initTime;
-        public bool completed;
     }
 
     public class OrderState
@@ -250,7 +249,7 @@ namespace Eremite.Model.Orders
         public string tier;
         public int setIndex;
         public bool picked, tracked, completed, isFailed;
-        public float startTime, timeLeft;
+        public float startTime;
         public ObjectiveState[] objectives = Array.Empty<ObjectiveState>();
     }
 }

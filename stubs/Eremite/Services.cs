@@ -146,8 +146,7 @@ namespace Eremite.Services
     public class Actor
     {
         public bool isIdle = true;
-        public string currentTask;
-        public void StopCurrentTask() { currentTask = null; isIdle = true; }
+        public void StopCurrentTask() => isIdle = true;
     }
 
     /// <summary>Writes a state object as JSON into the profile folder.</summary>
@@ -220,7 +219,7 @@ namespace Eremite.Services
                 case Camp c: Camps[c.Id] = c; break;
                 case GathererHut h: GathererHuts[h.Id] = h; break;
                 case Hearth h: Hearths[h.Id] = h; break;
-                case Road r: Roads.Add(r); (GameHost.StateService as StateService)?.buildings.roads.Add(new RoadState { model = r.ModelName, field = r.Field }); break;
+                case Road r: Roads.Add(r); (GameHost.StateService as StateService)?.buildings.roads.Add(new RoadState { model = r.ModelName }); break;
             }
             return building;
         }
@@ -335,8 +334,6 @@ namespace Eremite.Services
 
         public List<OrderState> Orders { get; }
         public IObservable<OrderState> OnOrderCompleted => orderCompletedSubject;
-        public IObservable<OrderState> OnOrderPicked => orderPickedSubject;
-        public IObservable<OrderState> OnOrderTracked => orderTrackingSubject;
 
         private OrderState CreateFullOrder(string tier, OrderModel model, float startTime, string reason, int setIndex)
         {

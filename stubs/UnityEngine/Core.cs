@@ -279,9 +279,7 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float deltaTime { get; internal set; }
-        public static float unscaledDeltaTime { get; internal set; }
         public static float timeScale { get; set; } = 1f;
-        public static int frameCount { get; internal set; }
     }
 
     /// <summary>The host's loop: advances time and calls Update, then LateUpdate, on live active behaviours.</summary>
@@ -293,11 +291,9 @@ namespace UnityEngine
 
         public static void Step(float unscaledDelta = 1f / 60f)
         {
-            Time.unscaledDeltaTime = unscaledDelta;
             Time.deltaTime = unscaledDelta * Time.timeScale;
             Time.unscaledTime += unscaledDelta;
             Time.time += Time.deltaTime;
-            Time.frameCount++;
             Behaviours.RemoveAll(b => b.destroyed);
             var live = Behaviours.Where(b => b.enabled && b.gameObject.activeInHierarchy).ToList();
             foreach (var b in live) b.Invoke("Update");
