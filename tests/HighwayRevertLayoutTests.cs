@@ -196,7 +196,7 @@ namespace ATS_ImperialLogistics.Tests
             Assert.Contains(Highway, File.ReadAllText(Path.Combine(backup, "Save.save")));
             Assert.True(File.Exists(Path.Combine(backup, "ImperialLogistics_SettlementState.json")));
             Assert.DoesNotContain("imperiallogistics_", File.ReadAllText(ProfileFile(s, "Save.save")));
-            var production = JObject.Parse(File.ReadAllText(ProfileFile(s, "Save_Backup.save")))["buildings"]["workshops"][0]["production"];
+            var production = Host.ProfileJson(s, "Save_Backup.save")["buildings"]["workshops"][0]["production"];
             Assert.Equal("Planks from Wood", (string)production[0]["recipe"]);
             Assert.Contains("(1 roads, 1 recipes, 1 orders)", Host.Label(Host.Button(popup, "BtnVanillaRevertDone")));
         }
@@ -233,7 +233,7 @@ namespace ATS_ImperialLogistics.Tests
 
             Assert.Equal(retired, s.Workshop.state.recipes[2].model);
             Assert.Null(s.Workshop.state.production.Single().recipe);
-            var ws = JObject.Parse(File.ReadAllText(ProfileFile(s, "Save_Backup.save")))["buildings"]["workshops"][0];
+            var ws = Host.ProfileJson(s, "Save_Backup.save")["buildings"]["workshops"][0];
             Assert.Equal(retired, (string)ws["recipes"][0]["model"]);
             Assert.Equal(JTokenType.Null, ws["production"][0]["recipe"].Type);
         }

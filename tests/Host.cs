@@ -9,6 +9,7 @@ using ATS_ImperialLogistics;
 using BepInEx;
 using BepInEx.Logging;
 using Eremite;
+using Newtonsoft.Json.Linq;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -74,6 +75,9 @@ namespace ATS_ImperialLogistics.Tests
             }
             return null;
         }
+
+        public static void SetStock(Sandbox s, string good, int amount) => s.MainStorage.goods.goods[good] = amount;
+        public static JObject ProfileJson(Sandbox s, string file) => JObject.Parse(File.ReadAllText(Path.Combine(s.Profiles.Folder, file)));
 
         public static string Label(Button button) => button.GetComponentInChildren<TMP_Text>().text;
         public static void Click(Component panel, string name) => Button(panel, name).onClick.Invoke();

@@ -30,8 +30,7 @@ namespace ATS_ImperialLogistics.Tests
             Assert.True(Host.Logged("Settlement session initialized (isNewSettlement=True)."));
         }
 
-        private static JObject StateFile(Eremite.Sandbox s)
-            => JObject.Parse(File.ReadAllText(Path.Combine(s.Profiles.Folder, "ImperialLogistics_SettlementState.json")));
+        private static JObject StateFile(Eremite.Sandbox s) => Host.ProfileJson(s, "ImperialLogistics_SettlementState.json");
 
         [Fact]
         public void J2_Settlement_state_is_saved_with_the_game_and_loaded_on_continue()

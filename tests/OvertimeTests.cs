@@ -36,7 +36,6 @@ namespace ATS_ImperialLogistics.Tests
         }
 
         private static OrderState Wave(Sandbox s, int wave) => s.Orders.Orders.Single(o => o.model == Prefix + "GrandOrder_Wave" + wave);
-        private static JObject ProfileJson(Sandbox s, string file) => JObject.Parse(File.ReadAllText(Path.Combine(s.Profiles.Folder, file)));
         private static void Rep(Sandbox s, float amount) => s.Reputation.AddReputationPoints(amount, ReputationChangeSource.Order, "Order delivered");
 
         private static string Tooltip()
@@ -66,7 +65,7 @@ namespace ATS_ImperialLogistics.Tests
 
             s.Orders.CompleteOrder(wave1);
             Assert.Equal(10, s.MetaEconomy.Currencies["Bread"]);
-            Assert.Equal(15, (int)ProfileJson(s, "MetaSave.save")["level"]["exp"]);
+            Assert.Equal(15, (int)Host.ProfileJson(s, "MetaSave.save")["level"]["exp"]);
             Assert.Contains("Grand Order 1 Completed — Citadel Treasury Updated!", s.News.Published);
             Assert.True(Wave(s, 2).picked);
         }
@@ -114,7 +113,7 @@ namespace ATS_ImperialLogistics.Tests
             Assert.Equal(2, s.WorldState.cycleEffects.bonusPreparationPoints);
             Assert.Equal(1, s.WorldState.cycleEffects.bonusEmbarkVillagers);
             Assert.Equal(15, s.WorldState.cycle.sealFragments);
-            Assert.Equal(15, (int)ProfileJson(s, "WorldSave.save")["cycle"]["totalSealFragments"]);
+            Assert.Equal(15, (int)Host.ProfileJson(s, "WorldSave.save")["cycle"]["totalSealFragments"]);
             Assert.Equal(new[] { 1, 2, 3, 4 }, Data.CompletedGrandOrderWaves.OrderBy(w => w));
         }
 
@@ -268,7 +267,7 @@ namespace ATS_ImperialLogistics.Tests
             File.Delete(Path.Combine(s.Profiles.Folder, "MetaSave.save"));
             Rep(s, 0.5f); // below a milestone: only marked dirty
             menu.MoveOn();
-            Assert.Equal(0.5f, (float)ProfileJson(s, "ImperialLogistics_SettlementState.json")["OvertimeExcessReputationProgress"]);
+            Assert.Equal(0.5f, (float)Host.ProfileJson(s, "ImperialLogistics_SettlementState.json")["OvertimeExcessReputationProgress"]);
             Assert.True(File.Exists(Path.Combine(s.Profiles.Folder, "MetaSave.save")));
             Assert.True(Host.Logged("Moving On to World Map — 0/4 Grand Orders completed"));
         }

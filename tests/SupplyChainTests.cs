@@ -15,15 +15,14 @@ namespace ATS_ImperialLogistics.Tests
 
         private static WorkshopRecipeState Recipe(Workshop workshop, string model) => workshop.state.recipes.First(r => r.model == model);
         private static IngredientState Ing(Sandbox s, string model, int set, string good) => Recipe(s.Workshop, model).ingredients[set].First(i => i.good.name == good);
-        private static void Stock(Sandbox s, string good, int amount) => s.MainStorage.goods.goods[good] = amount;
 
         /// <summary>Raw food at its floor of 25 (Berries 10 + Meat 15) and no Resin to fall back on.</summary>
         private static Sandbox StartAtFoodFloor()
         {
             var s = Host.Start();
-            Stock(s, Sandbox.Raw1, 10);
-            Stock(s, Sandbox.Raw2, 15);
-            Stock(s, Sandbox.Resin, 0);
+            Host.SetStock(s, Sandbox.Raw1, 10);
+            Host.SetStock(s, Sandbox.Raw2, 15);
+            Host.SetStock(s, Sandbox.Resin, 0);
             return s;
         }
 
@@ -121,8 +120,8 @@ namespace ATS_ImperialLogistics.Tests
             var wood = Ing(s, PlanksRecipe, 0, Sandbox.Fuel);
             void Tick(int food, int fuel)
             {
-                Stock(s, Sandbox.Raw2, food - 10);
-                Stock(s, Sandbox.Fuel, fuel);
+                Host.SetStock(s, Sandbox.Raw2, food - 10);
+                Host.SetStock(s, Sandbox.Fuel, fuel);
                 Host.SlowTick();
             }
 
@@ -145,7 +144,7 @@ namespace ATS_ImperialLogistics.Tests
         public void An_alternative_in_stock_prevents_the_pause_and_ranks_above_guarded_food()
         {
             var s = StartAtFoodFloor();
-            Stock(s, Sandbox.Resin, 2);
+            Host.SetStock(s, Sandbox.Resin, 2);
             Host.SlowTick();
 
             Assert.Empty(SettlementModState.Current.FloorPausedIngredients);
@@ -174,10 +173,10 @@ namespace ATS_ImperialLogistics.Tests
             Assert.False(berries.allowed);
 
             // The guard lifts at 30, which also ends the override: the next floor pauses Meat again.
-            Stock(s, Sandbox.Raw2, 20);
+            Host.SetStock(s, Sandbox.Raw2, 20);
             Host.SlowTick();
             Assert.True(berries.allowed);
-            Stock(s, Sandbox.Raw2, 15);
+            Host.SetStock(s, Sandbox.Raw2, 15);
             Host.SlowTick();
             Assert.False(meat.allowed);
         }

@@ -16,7 +16,6 @@ namespace ATS_ImperialLogistics.Tests
 
         private static WorkshopRecipeModel Recipe(Sandbox s, string name) => s.Settings.GetWorkshopRecipe(name);
         private static int Stored(Sandbox s, string good) => s.MainStorage.GetAmount(good);
-        private static void SetStored(Sandbox s, string good, int amount) => s.MainStorage.goods.goods[good] = amount;
 
         private static WorkshopPanel ShowWorkshop(Sandbox s)
         {
@@ -138,12 +137,12 @@ namespace ATS_ImperialLogistics.Tests
             Assert.True(planks.ingredients[0][0].allowed);
 
             // 2* -> 3* costs 6 trade packs and 1 wildfire essence: without the essence nothing is paid.
-            SetStored(s, Sandbox.Wildfire, 0);
+            Host.SetStock(s, Sandbox.Wildfire, 0);
             Host.Click(panel, button);
             Assert.Equal(Clone + "Planks_from_Wood_ImpG2", planks.model);
             Assert.Equal(20 - 3, Stored(s, Sandbox.TradePacks));
 
-            SetStored(s, Sandbox.Wildfire, 1);
+            Host.SetStock(s, Sandbox.Wildfire, 1);
             Host.Click(panel, button);
             Assert.Equal(Clone + "Planks_from_Wood_ImpG3", planks.model);
             Assert.Equal((20 - 3 - 6, 0), (Stored(s, Sandbox.TradePacks), Stored(s, Sandbox.Wildfire)));
@@ -155,7 +154,7 @@ namespace ATS_ImperialLogistics.Tests
         public void A_refused_purchase_pays_nothing_and_changes_nothing()
         {
             var s = Host.Start();
-            SetStored(s, Sandbox.BuildPacks, 3);
+            Host.SetStock(s, Sandbox.BuildPacks, 3);
             var workshopPanel = ShowWorkshop(s);
             Assert.False(Host.Button(workshopPanel, "BtnUnlockFourth").interactable);
             Host.Click(workshopPanel, "BtnUnlockFourth");
@@ -164,7 +163,7 @@ namespace ATS_ImperialLogistics.Tests
             Assert.Empty(SettlementModState.Current.FourthRecipeUnlockedWorkshops);
 
             // Carts: the trade packs are there but the essence is not, so neither is taken.
-            SetStored(s, Sandbox.Wildfire, 0);
+            Host.SetStock(s, Sandbox.Wildfire, 0);
             var campPanel = ShowCamp(s);
             Host.Click(campPanel, "BtnUpgradeCarts");
             Assert.Equal(20, Stored(s, Sandbox.TradePacks));
