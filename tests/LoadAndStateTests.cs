@@ -46,8 +46,11 @@ namespace ATS_ImperialLogistics.Tests
 
             SettlementModState.Current.CartUpgradedCamps.Add(s.Camp.Id);
             s.State.ForceSaveState();
-            Host.Start(isNewSettlement: false);
+            var continued = Host.Start(isNewSettlement: false);
             Assert.Contains(s.Camp.Id, SettlementModState.Current.CartUpgradedCamps);
+            var panel = continued.CreatePanel<CampPanel>("CampPanel");
+            panel.Show(continued.Camp);
+            Assert.NotNull(Host.Button(panel, "BtnCartsOwned"));
         }
 
         [Fact]

@@ -114,8 +114,9 @@ namespace Eremite.Buildings
     /// <summary>A placed building. Its field is its position on the map grid (world x and z).</summary>
     public abstract class Building
     {
-        private static int _nextId = 1;
-        public int Id { get; } = _nextId++;
+        /// <summary>Counts per settlement: a settlement built again gives its buildings the same ids.</summary>
+        internal static int NextId = 1;
+        public int Id { get; } = NextId++;
         public BuildingModel BuildingModel { get; }
         public Vector3 Position { get; private set; }
         public int Rotation { get; set; }

@@ -66,6 +66,7 @@ namespace Eremite
         /// </summary>
         public Sandbox(string root, Settings settings = null)
         {
+            Building.NextId = 1;
             Orders = new OrdersService(State.orders.currentOrders);
             Profiles.Folder = Path.Combine(root, "Profile");
             Directory.CreateDirectory(Profiles.Folder);
