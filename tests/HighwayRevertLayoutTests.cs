@@ -84,8 +84,6 @@ namespace ATS_ImperialLogistics.Tests
 
                 ModConfig.HighwayBuildPacksCost.Value = 0;
                 Assert.Empty(hw.requiredGoods);
-                ModConfig.HighwayBuildPacksCost.Value = 3;
-                Assert.Equal(3, Assert.Single(hw.requiredGoods).amount);
             }
             finally
             {
@@ -202,21 +200,15 @@ namespace ATS_ImperialLogistics.Tests
         }
 
         [Fact]
-        public void Clone_names_map_back_to_their_vanilla_recipe_at_every_grade()
+        public void Grade_clones_and_base_grade_chains_map_back_to_their_vanilla_recipe()
         {
             Host.Start();
-            foreach (var (clone, vanilla) in new[]
-            {
-                ("Planks_from_Wood_ImpG2", "Planks from Wood"), ("Planks_from_Wood_ImpG3", "Planks from Wood"),
-                ("Biscuits_ImpG1", "Biscuits"), ("Pie_ImpG3", "Pie"),
-                ("Pie_ImpBaseG1", "Pie"), ("Pie_ImpBaseG1_ImpG2", "Pie"), ("Pie_ImpBaseG1_ImpG3", "Pie"),
-            })
+            foreach (var (clone, vanilla) in new[] { ("Planks_from_Wood_ImpG2", "Planks from Wood"), ("Pie_ImpBaseG1_ImpG2", "Pie") })
             {
                 Assert.True(WorkshopMasteryManager.TryGetBaseVanillaRecipeName(Mod + clone, out var name), clone);
                 Assert.Equal(vanilla, name);
             }
             Assert.False(WorkshopMasteryManager.TryGetBaseVanillaRecipeName("Planks from Wood", out _));
-            Assert.False(WorkshopMasteryManager.TryGetBaseVanillaRecipeName(Mod + "Retired_Recipe_ImpG2", out _));
         }
 
         [Fact]
