@@ -219,6 +219,18 @@ namespace ATS_ImperialLogistics.Tests
             Assert.True(s.Deposits.InDistance(s.Hut, s.Deposits.AvailableDeposits[Sandbox.Raw1][0]));
             Assert.Contains("Woodcutters Camp relocated to fresh resources", s.News.Published);
             Assert.Contains("Gatherers Hut relocated to fresh resources", s.News.Published);
+
+            // The camp mode picks the trees that count: a marked glade-edge tree in reach, plain trees far away.
+            foreach (var (mode, moves) in new[] { (CampMode.GladeEdgesOnly, false), (CampMode.OutsideGladeOnly, true) })
+            {
+                s = Host.Start();
+                SettlementModState.Current.AutoMoveUnlockedCamps.Add(s.Camp.Id);
+                s.Camp.state.mode = mode;
+                SetTrees(s, (11, 9), (34, 30), (35, 30), (36, 30));
+                s.Resources.AvailableResources[Sandbox.Fuel][0].State = new NaturalResourceState { isGladeEdge = true, isMarked = true };
+                Host.SlowTick();
+                Assert.Equal(moves, s.Camp.Field != new Vector2Int(8, 8));
+            }
         }
 
         [Fact]

@@ -253,10 +253,10 @@ namespace ATS_ImperialLogistics.Camps
             var trees = new List<NaturalResource>();
             var campMode = camp.state.mode;
             // These three flags come from the camp mode and are applied per tree below: marked
-            // trees only, no glade-edge trees, or glade-edge trees only when marked.
+            // trees only, glade-edge trees only, or no glade-edge trees.
             bool gladeMarkedOnly = (campMode == CampMode.GladeMarkedOnly || campMode == CampMode.GladeMarkedAndEdges);
-            bool skipGladeEdges = (campMode == CampMode.GladeEdgesOnly || campMode == CampMode.GladeMarkedAndEdges);
-            bool markedGladeEdgesOnly = (campMode == CampMode.OutsideGladeOnly);
+            bool gladeEdgesOnly = (campMode == CampMode.GladeEdgesOnly || campMode == CampMode.GladeMarkedAndEdges);
+            bool skipGladeEdges = (campMode == CampMode.OutsideGladeOnly);
 
             // One tree can match several active recipes. The set adds it once, so candidate counts
             // are not inflated.
@@ -286,8 +286,8 @@ namespace ATS_ImperialLogistics.Camps
                         if (!nr.State.isAvailable) continue;
 
                         if (gladeMarkedOnly && !nr.IsMarked()) continue;
+                        if (gladeEdgesOnly && !nr.State.isGladeEdge) continue;
                         if (skipGladeEdges && nr.State.isGladeEdge) continue;
-                        if (markedGladeEdgesOnly && nr.State.isGladeEdge && !nr.IsMarked()) continue;
 
                         if (seen.Add(nr))
                         {
