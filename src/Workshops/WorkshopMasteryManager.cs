@@ -255,7 +255,6 @@ namespace ATS_ImperialLogistics.Workshops
                             // down, never below 1. Examples: 2 becomes 1, 3 becomes 2, 4 becomes
                             // 3, 5 becomes 4, 10 becomes 8.
                             int scaledAmt = srcAmt > 1 ? Mathf.Max(1, Mathf.FloorToInt(srcAmt * 0.8f)) : 1;
-                            if (scaledAmt == srcAmt && srcAmt >= 3) scaledAmt = srcAmt - 1;
                             totalDestCost += scaledAmt;
 
                             newGs.goods[j] = new GoodRef
