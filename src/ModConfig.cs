@@ -11,7 +11,7 @@ namespace ATS_ImperialLogistics
         public static ConfigEntry<bool> EnableSmartSupplyChains;
         /// <summary>
         /// Each sub-feature has its own toggle alongside the master switch above, and each is read
-        /// independently wherever the shown code uses it.
+        /// independently wherever it is used.
         /// </summary>
         public static ConfigEntry<bool> EnableSurplusIngredientPriority;
         public static ConfigEntry<bool> EnableReserveFloors;

@@ -114,7 +114,7 @@ namespace ATS_ImperialLogistics.SupplyChain
 
             var modState = SettlementModState.Current;
 
-            // Feature 1 (Safety net): If smart supply chains are disabled, fully restore constraints
+            // Safety net: if smart supply chains are disabled, fully restore constraints
             if (!ModConfig.EnableSmartSupplyChains.Value)
             {
                 // Restores only when something is recorded, so a disabled feature does not save
@@ -147,7 +147,7 @@ namespace ATS_ImperialLogistics.SupplyChain
             bool shouldGuardFuel = ModConfig.EnableReserveFloors.Value && fuelStock <= ModConfig.FuelSafetyFloor.Value;
             bool canLiftFuelGuard = !ModConfig.EnableReserveFloors.Value || fuelStock >= ModConfig.FuelSafetyFloor.Value + 5;
 
-            // 3. Count anchored downstream consumers ONCE for this tick (Feature 3)
+            // 3. Count anchored downstream consumers ONCE for this tick
             Dictionary<string, int> consumerCounts = null;
             if (ModConfig.EnableSmartIntermediateCaps.Value)
             {
@@ -173,7 +173,7 @@ namespace ATS_ImperialLogistics.SupplyChain
                     if (recipeState == null || string.IsNullOrEmpty(recipeState.productName)) continue;
 
                     // ---------------------------------------------------------
-                    // Feature 3: Smart Intermediate Caps
+                    // Smart Intermediate Caps
                     // ---------------------------------------------------------
                     if (consumerCounts != null && _intermediateGoods.Contains(recipeState.productName))
                     {
@@ -216,7 +216,7 @@ namespace ATS_ImperialLogistics.SupplyChain
                     }
 
                     // ---------------------------------------------------------
-                    // Feature 2: Guarded Ingredient Sets & Ranked Allocation
+                    // Guarded Ingredient Sets & Ranked Allocation
                     // ---------------------------------------------------------
                     if (!recipeState.active || recipeState.ingredients == null) continue;
 
@@ -320,7 +320,7 @@ namespace ATS_ImperialLogistics.SupplyChain
                         }
 
                         // --------------------------------------------------------
-                        // Ranked Allocation Phase (Feature 2)
+                        // Ranked Allocation
                         // --------------------------------------------------------
                         if (ModConfig.EnableSurplusIngredientPriority.Value && ingredientSet.Length > 1)
                         {
@@ -333,7 +333,7 @@ namespace ATS_ImperialLogistics.SupplyChain
             }
 
             // ---------------------------------------------------------
-            // Feature 1: Save state if modified
+            // Save state if modified
             // ---------------------------------------------------------
             if (dirty)
             {
@@ -560,7 +560,7 @@ namespace ATS_ImperialLogistics.SupplyChain
             return $"{workshopId}:{productName}";
         }
 
-        // --- NEW SCHEMA HELPERS ---
+        // --- Floor pause key helpers ---
 
         public static string GetFloorPauseKey(int workshopId, string productName, int setIndex, string goodName)
         {
