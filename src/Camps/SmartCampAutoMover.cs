@@ -357,7 +357,7 @@ namespace ATS_ImperialLogistics.Camps
         /// Tries fields around the targets and keeps the one with the highest score. bestField
         /// starts as the current field and is only meaningful when the method returns true.
         /// </summary>
-        private static bool TryFindBestRelocationField(ProductionBuilding building, List<Vector2> targetCenters, float maxDistance, int currentCountToBeat, float currentClosestDist, out Vector2Int bestField)
+        private static bool TryFindBestRelocationField(ProductionBuilding building, List<Vector2> targetCenters, float maxDistance, int currentInRangeCount, float currentClosestDist, out Vector2Int bestField)
         {
             bestField = building.Field;
 
@@ -436,7 +436,7 @@ namespace ATS_ImperialLogistics.Camps
                         // While trees are in range, a candidate must bring the nearest target at
                         // least 1.5 tiles closer. For example, a current distance of 16 needs
                         // under 14.5, so small gains do not cause a move.
-                        if (currentCountToBeat > 0)
+                        if (currentInRangeCount > 0)
                         {
                             if (candidateClosestDist >= currentClosestDist - 1.5f) continue;
                         }

@@ -801,8 +801,8 @@ namespace ATS_ImperialLogistics.Overtime
             // reads the current biome difficulty.
             if (isStormWard)
             {
-                int red = Mathf.Abs(ModConfig.HearthStormWardHostilityReduction.Value);
-                description = $"Reduces Forest Hostility by {red} via reinforced Hearth wildfire beacons.";
+                int reduction = Mathf.Abs(ModConfig.HearthStormWardHostilityReduction.Value);
+                description = $"Reduces Forest Hostility by {reduction} via reinforced Hearth wildfire beacons.";
                 return true;
             }
 
@@ -1154,7 +1154,7 @@ namespace ATS_ImperialLogistics.Overtime
             bool isMajor = milestone % majorInterval == 0;
             int perkCap = Math.Max(0, ModConfig.ExcessReputationEmbarkPointsCap.Value);
             bool grantPerk = isMajor && (perkCap == 0 || data.OvertimeExcessReputationEmbarkPointsEarned < perkCap);
-            bool grantWildfirePerk = isMajor && !grantPerk;
+            bool grantCurrencyInsteadOfPerk = isMajor && !grantPerk;
             int majorIndex = milestone / majorInterval;
             // The Max(1, …) clamp makes every index at or below the cap count as odd, so the first
             // major after the cap always grants Machinery. TryBuildExcessReputationTooltip repeats
@@ -1166,8 +1166,8 @@ namespace ATS_ImperialLogistics.Overtime
             int perkAmt = grantPerk ? 1 : 0;
             
             int grantedBread = ScaleMetaCurrency(MetaCurrencyTypes.Bread, Math.Max(0, ModConfig.ExcessReputationBreadReward.Value));
-            int grantedMachinery = grantWildfirePerk && majorGrantsMachinery ? ScaleMetaCurrency(MetaCurrencyTypes.Machinery, 1) : 0;
-            int grantedArtifacts = grantWildfirePerk && !majorGrantsMachinery ? ScaleMetaCurrency(MetaCurrencyTypes.Artifacts, 1) : 0;
+            int grantedMachinery = grantCurrencyInsteadOfPerk && majorGrantsMachinery ? ScaleMetaCurrency(MetaCurrencyTypes.Machinery, 1) : 0;
+            int grantedArtifacts = grantCurrencyInsteadOfPerk && !majorGrantsMachinery ? ScaleMetaCurrency(MetaCurrencyTypes.Artifacts, 1) : 0;
             int grantedCitadelExp = ScaleCitadelExp(Math.Max(0, ModConfig.ExcessReputationExpReward.Value));
             int levelsGained = 0;
             int expGained = 0;
@@ -1275,12 +1275,12 @@ namespace ATS_ImperialLogistics.Overtime
             // artifact preview matches what GrantExcessReputationMilestone will pick.
             int majorIndex = (milestones / perkInterval) + 1;
             bool grantsMachinery = (Math.Max(1, majorIndex - perkCap) % 2) == 1;
-            string wildfireOrPerkText = perkRemaining
+            string majorRewardText = perkRemaining
                 ? $"+1 Wildfire Essence & +1 Cycle Embarkation Point{(perkCap > 0 ? $" ({data.OvertimeExcessReputationEmbarkPointsEarned}/{perkCap})" : string.Empty)}"
                 : $"+1 Wildfire Essence & {(grantsMachinery ? $"+{ScaleMetaCurrency(MetaCurrencyTypes.Machinery, 1)} Machinery" : $"+{ScaleMetaCurrency(MetaCurrencyTypes.Artifacts, 1)} Artifact")}";
             string majorText = isNextMajor
-                ? $"<color=#FFD966>Next (#{nextMilestone}) is a Major Acclaim:</color> {wildfireOrPerkText}!"
-                : $"Major Acclaim ({wildfireOrPerkText}) in {remainingUntilMajor} milestone{(remainingUntilMajor == 1 ? "" : "s")}.";
+                ? $"<color=#FFD966>Next (#{nextMilestone}) is a Major Acclaim:</color> {majorRewardText}!"
+                : $"Major Acclaim ({majorRewardText}) in {remainingUntilMajor} milestone{(remainingUntilMajor == 1 ? "" : "s")}.";
 
             string xpStr = citadelExpAmt > 0 ? $", +{citadelExpAmt} Citadel XP" : string.Empty;
             desc = $"<color=#FFD966><b>Imperial Overtime Acclaim:</b></color> {milestones} earned ({data.OvertimeExcessReputationProgress:F2}/{threshold:F1} Rep, {percent}% to #{nextMilestone})" +
@@ -1293,10 +1293,10 @@ namespace ATS_ImperialLogistics.Overtime
         {
             if (popup == null || !hasWon || !ModConfig.EnableImperialOvertime.Value) return;
 
-            TMP_Text descTextField = ResultPopupDescTextField?.GetValue(popup) as TMP_Text;
-            if (descTextField != null)
+            TMP_Text descText = ResultPopupDescTextField?.GetValue(popup) as TMP_Text;
+            if (descText != null)
             {
-                descTextField.text = "You can continue to play on this map — deeds are paused, but <color=#FFD966><b>Imperial Overtime</b></color> activates!\nEarn Citadel Resources, Citadel XP, Seal Fragments, Cycle Boons, and Hearth Storm-Wards via 4 Grand Orders and Excess Reputation.";
+                descText.text = "You can continue to play on this map — deeds are paused, but <color=#FFD966><b>Imperial Overtime</b></color> activates!\nEarn Citadel Resources, Citadel XP, Seal Fragments, Cycle Boons, and Hearth Storm-Wards via 4 Grand Orders and Excess Reputation.";
             }
         }
 
@@ -1448,7 +1448,7 @@ namespace ATS_ImperialLogistics.Overtime
             }
             else
             {
-                int red = Mathf.Abs(ModConfig.HearthStormWardHostilityReduction.Value);
+                int reduction = Mathf.Abs(ModConfig.HearthStormWardHostilityReduction.Value);
                 var costs = new List<GoodCost>
                 {
                     EconomyHelper.BuildPacks(ModConfig.HearthStormWardBuildPacks.Value),
@@ -1456,7 +1456,7 @@ namespace ATS_ImperialLogistics.Overtime
                 };
 
                 bool canAfford = EconomyHelper.CanAfford(costs);
-                string btnText = $"<b>Light Storm-Ward (-{red} Hostility)</b>  [{EconomyHelper.FormatCostSummary(costs)}]";
+                string btnText = $"<b>Light Storm-Ward (-{reduction} Hostility)</b>  [{EconomyHelper.FormatCostSummary(costs)}]";
 
                 ImperialUiHelper.CreateStyledButton(row, "BtnLightWard", btnText, canAfford, () =>
                 {

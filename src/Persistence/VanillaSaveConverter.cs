@@ -664,11 +664,11 @@ namespace ATS_ImperialLogistics.Persistence
 
             if (root["effects"] is JObject effects && effects["perks"] is JObject perksObj)
             {
-                var storeWard = perksObj.Properties()
+                var stormWardKeys = perksObj.Properties()
                     .Where(p => IsModStormWardName(p.Name))
                     .Select(p => p.Name)
                     .ToList();
-                foreach (string key in storeWard)
+                foreach (string key in stormWardKeys)
                 {
                     perksObj.Remove(key);
                     changed = true;

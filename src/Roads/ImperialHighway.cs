@@ -534,30 +534,31 @@ namespace ATS_ImperialLogistics.Roads
                     float gCurve = Mathf.Pow(lum, 0.85f);
                     // 2. 1.15x brightness boost + 0.05 base to lift stone shadows
                     float lumBoosted = gCurve * 1.15f + 0.05f;
-                    float r = Mathf.Clamp01(lumBoosted);
+                    float brightness = Mathf.Clamp01(lumBoosted);
 
                     float outR, outG, outB;
                     // The three bands join at 0.28 and 0.72 with matching colours, so the ramp has
-                    // no steps. The 0.05 lift keeps r at or above 0.05. Black becomes r = 0.05,
-                    // giving t ≈ 0.18 and R ≈ 0.25. White clamps to 1, giving (1.0, 0.93, 0.62).
-                    // Mid-grey 128 becomes r ≈ 0.69, giving t ≈ 0.93 and R ≈ 0.91.
-                    if (r < 0.28f)
+                    // no steps. The 0.05 lift keeps brightness at or above 0.05. Black becomes
+                    // brightness = 0.05, giving t ≈ 0.18 and R ≈ 0.25. White clamps to 1, giving
+                    // (1.0, 0.93, 0.62). Mid-grey 128 becomes brightness ≈ 0.69, giving t ≈ 0.93
+                    // and R ≈ 0.91.
+                    if (brightness < 0.28f)
                     {
-                        float t = r / 0.28f;
+                        float t = brightness / 0.28f;
                         outR = Mathf.Lerp(0.18f, 0.56f, t);
                         outG = Mathf.Lerp(0.11f, 0.37f, t);
                         outB = Mathf.Lerp(0.05f, 0.11f, t);
                     }
-                    else if (r < 0.72f)
+                    else if (brightness < 0.72f)
                     {
-                        float t = (r - 0.28f) / 0.44f;
+                        float t = (brightness - 0.28f) / 0.44f;
                         outR = Mathf.Lerp(0.56f, 0.94f, t);
                         outG = Mathf.Lerp(0.37f, 0.74f, t);
                         outB = Mathf.Lerp(0.11f, 0.26f, t);
                     }
                     else
                     {
-                        float t = (r - 0.72f) / 0.28f;
+                        float t = (brightness - 0.72f) / 0.28f;
                         outR = Mathf.Lerp(0.94f, 1.0f, t);
                         outG = Mathf.Lerp(0.74f, 0.93f, t);
                         outB = Mathf.Lerp(0.26f, 0.62f, t);

@@ -17,7 +17,7 @@ namespace ATS_ImperialLogistics.UI
     {
         public const string DefaultDockName = "ImperialLogistics_Dock";
 
-        private static Sprite? _roundedBgSprite;
+        private static Sprite? _panelSprite;
         private static TMP_FontAsset? _cachedFont;
 
         public static TMP_FontAsset? GetGameFont(Transform? context)
@@ -44,8 +44,8 @@ namespace ATS_ImperialLogistics.UI
 
         private static Sprite GetPanelSprite()
         {
-            if (_roundedBgSprite != null)
-                return _roundedBgSprite;
+            if (_panelSprite != null)
+                return _panelSprite;
 
             // Simple solid white 4x4 texture
             Texture2D tex = new Texture2D(4, 4, TextureFormat.RGBA32, false);
@@ -58,9 +58,9 @@ namespace ATS_ImperialLogistics.UI
             tex.Apply();
 
             // The sprite is plain white and each Image tints it through its color.
-            _roundedBgSprite = Sprite.Create(tex, new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f));
-            _roundedBgSprite.hideFlags = HideFlags.HideAndDontSave;
-            return _roundedBgSprite;
+            _panelSprite = Sprite.Create(tex, new Rect(0, 0, 4, 4), new Vector2(0.5f, 0.5f));
+            _panelSprite.hideFlags = HideFlags.HideAndDontSave;
+            return _panelSprite;
         }
 
         public static Transform? ResolveContentTransform(Transform? panelRoot)
@@ -606,8 +606,8 @@ namespace ATS_ImperialLogistics.UI
                 if (desiredTopY - stackHeight < canvasLocalMin.y + 18f)
                 {
                     desiredX = minX - 8f; // Position cleanly to the left of the content panel
-                    float panelTextLocalY = hasMainPanel ? mainMaxY : maxY;
-                    desiredTopY = Mathf.Min(panelTextLocalY, canvasLocalMax.y - 75f); // drop 75px below panel header
+                    float panelTopLocalY = hasMainPanel ? mainMaxY : maxY;
+                    desiredTopY = Mathf.Min(panelTopLocalY, canvasLocalMax.y - 75f); // drop 75px below panel header
                 }
 
                 // Horizontal left clamp to the full dock width (skip during transitional frames to prevent teleport jumping)

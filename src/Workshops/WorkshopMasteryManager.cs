@@ -302,8 +302,8 @@ namespace ATS_ImperialLogistics.Workshops
             // grade, uses 20%. Inputs round up and production time rounds to the nearest second,
             // with no 4s floor. Example: a 2* recipe with 20s and 3 wood becomes 24s and 4 wood. A
             // 3* recipe with 3 wood needs 5.
-            float scaleTime = highStarSource.grade != null && highStarSource.grade.level >= 3 ? 1.4f : 1.2f;
-            clone.productionTime = Mathf.Round(highStarSource.productionTime * scaleTime);
+            float scale = highStarSource.grade != null && highStarSource.grade.level >= 3 ? 1.4f : 1.2f;
+            clone.productionTime = Mathf.Round(highStarSource.productionTime * scale);
             clone.producedGood = new GoodRef { good = highStarSource.producedGood.good, amount = highStarSource.producedGood.amount };
 
             if (highStarSource.requiredGoods != null)
@@ -322,7 +322,7 @@ namespace ATS_ImperialLogistics.Workshops
                             newGs.goods[j] = new GoodRef
                             {
                                 good = gr != null ? gr.good : null,
-                                amount = Mathf.Max(1, Mathf.CeilToInt((gr != null ? gr.amount : 1) * scaleTime))
+                                amount = Mathf.Max(1, Mathf.CeilToInt((gr != null ? gr.amount : 1) * scale))
                             };
                         }
                     }
@@ -613,8 +613,8 @@ namespace ATS_ImperialLogistics.Workshops
 
             // The link is recorded at upgrade time so the save holds it even if
             // SyncRecipeMapToState does not run again before saving.
-            if (TryGetBaseVanillaRecipeName(nextGradeModel.Name, out string keepVanilla))
-                SettlementModState.Current.CloneToVanillaRecipeMap[nextGradeModel.Name] = keepVanilla;
+            if (TryGetBaseVanillaRecipeName(nextGradeModel.Name, out string vanillaName))
+                SettlementModState.Current.CloneToVanillaRecipeMap[nextGradeModel.Name] = vanillaName;
 
             SettlementModState.Save();
 
@@ -678,7 +678,7 @@ namespace ATS_ImperialLogistics.Workshops
                 string displayGoodName = model.producedGood?.good != null ? model.producedGood.DisplayName : state.productName;
                 int currentLevel = model.grade != null ? model.grade.level : 1;
                 
-                var nextGradeState = GetNextGradeRecipe(state);
+                var nextGradeModel = GetNextGradeRecipe(state);
                 
                 // Recipes are laid out two buttons per row.
                 if (currentRow == null || rowItemCount >= 2)
@@ -690,7 +690,7 @@ namespace ATS_ImperialLogistics.Workshops
 
                 // A recipe with no registered next grade also shows as mastered, whatever its
                 // current star count.
-                if (nextGradeState == null || currentLevel >= 3)
+                if (nextGradeModel == null || currentLevel >= 3)
                 {
                     ImperialUiHelper.CreateStyledButton(currentRow, "BtnMax_" + state.productName, $"<color=#FFD966>[3*] {displayGoodName} (Mastered)</color>", false, null, 165f, 23f, 11);
                 }
@@ -698,7 +698,7 @@ namespace ATS_ImperialLogistics.Workshops
                 {
                     // If the clone has no grade, the target is assumed to be one star above the
                     // current one.
-                    int targetLevel = nextGradeState.grade != null ? nextGradeState.grade.level : (currentLevel + 1);
+                    int targetLevel = nextGradeModel.grade != null ? nextGradeModel.grade.level : (currentLevel + 1);
                     var costList = GetRecipeUpgradeCost(targetLevel);
                     bool affordable = EconomyHelper.CanAfford(costList);
 
