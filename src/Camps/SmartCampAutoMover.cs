@@ -575,8 +575,7 @@ namespace ATS_ImperialLogistics.Camps
             EnsureNavReflection();
             if (_roadsGetNodeMethod == null) return null;
 
-            var roadsService = Svc.Roads;
-            if (roadsService == null) return null;
+            if (Svc.Roads == null) return null;
 
             Building mainObj = (Svc.Buildings?.Storages != null && Svc.Buildings.Storages.Count > 0 && Svc.Storage?.Main != null)
                 ? Svc.Storage.Main

@@ -243,8 +243,7 @@ namespace ATS_ImperialLogistics.Overtime
 
         private static Eremite.Model.EffectModel CreateStormWardEffect()
         {
-            string shortName = "HearthStormWard_Effect";
-            var builder = new EffectBuilder<HostilityEffectModel>("com.dallatec.ats.imperiallogistics", shortName, null);
+            var builder = new EffectBuilder<HostilityEffectModel>("com.dallatec.ats.imperiallogistics", "HearthStormWard_Effect", null);
             builder.SetPositive(true);
             builder.SetDisplayName("Imperial Storm-Ward", SystemLanguage.English);
             builder.SetDescription($"Reduces Forest Hostility by {Mathf.Abs(ModConfig.HearthStormWardHostilityReduction.Value)} via reinforced Hearth wildfire beacons.", SystemLanguage.English);
@@ -765,7 +764,7 @@ namespace ATS_ImperialLogistics.Overtime
                 }
             }
 
-            return Math.Max(1, (int)reward.amount);
+            return Math.Max(1, reward.amount);
         }
 
         private static string GetDifficultyLabel()

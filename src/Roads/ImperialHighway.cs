@@ -508,7 +508,7 @@ namespace ATS_ImperialLogistics.Roads
                 RenderTexture.active = rt;
 
                 // Only the atlas gets mipmaps; the icon texture has none.
-                Texture2D tex = new Texture2D(targetWidth, targetHeight, TextureFormat.RGBA32, addBorderGlow ? false : true, false)
+                Texture2D tex = new Texture2D(targetWidth, targetHeight, TextureFormat.RGBA32, !addBorderGlow, false)
                 {
                     name = addBorderGlow ? "ImperialHighway_IconTex" : "ImperialHighway_AtlasTex",
                     hideFlags = HideFlags.HideAndDontSave

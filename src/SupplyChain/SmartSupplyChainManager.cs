@@ -479,8 +479,7 @@ namespace ATS_ImperialLogistics.SupplyChain
             for (int i = 0; i < ScratchRanked.Count; i++)
             {
                 // Five ranked ingredients get 3, 2, 1, 0, 0.
-                int priority = Math.Max(0, maxPriority - i);
-                ScratchRanked[i].ing.priority = priority;
+                ScratchRanked[i].ing.priority = Math.Max(0, maxPriority - i);
             }
         }
 

@@ -565,8 +565,7 @@ namespace ATS_ImperialLogistics.Workshops
 
             // Carry over the ingredient settings of the current recipe
             var oldIngredients = recipeState.ingredients;
-            var newStates = Svc.Recipes.CreateWorkshopRecipeState(nextGradeModel.Name);
-            var newIngredients = newStates.ingredients;
+            var newIngredients = Svc.Recipes.CreateWorkshopRecipeState(nextGradeModel.Name).ingredients;
 
             if (oldIngredients != null && newIngredients != null)
             {

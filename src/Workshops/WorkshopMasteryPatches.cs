@@ -21,7 +21,7 @@ internal static class WorkshopMasteryPatches
 		}
 		catch (Exception ex)
 		{
-			Plugin.Log.LogError((object)$"Error rendering Workshop Mastery dock: {ex}");
+			Plugin.Log.LogError($"Error rendering Workshop Mastery dock: {ex}");
 		}
 	}
 }
