@@ -690,12 +690,12 @@ namespace ATS_ImperialLogistics.Camps
             // Explicit completion check to prevent running resources scan on unfinished sites
             if (!ModConfig.EnableCampAutoMove.Value || building == null || !building.IsFinished())
             {
-                ImperialUiHelper.HideDock(panel.transform, "ImperialLogistics_Dock");
+                ImperialUiHelper.HideDock(panel.transform, ImperialUiHelper.DefaultDockName);
                 return;
             }
 
             // We build our controls into the dock attached to the panel header
-            var container = ImperialUiHelper.GetOrCreatePanelHeaderDock(panel.transform, "ImperialLogistics_Dock");
+            var container = ImperialUiHelper.GetOrCreatePanelHeaderDock(panel.transform, ImperialUiHelper.DefaultDockName);
 
             container.gameObject.SetActive(true);
             // Cleared before rebuilding, so repeated renders do not stack duplicate rows.

@@ -243,7 +243,7 @@ namespace ATS_ImperialLogistics.Overtime
 
         private static Eremite.Model.EffectModel CreateStormWardEffect()
         {
-            var builder = new EffectBuilder<HostilityEffectModel>("com.dallatec.ats.imperiallogistics", "HearthStormWard_Effect", null);
+            var builder = new EffectBuilder<HostilityEffectModel>(Plugin.PluginGuid, "HearthStormWard_Effect", null);
             builder.SetPositive(true);
             builder.SetDisplayName("Imperial Storm-Ward", SystemLanguage.English);
             builder.SetDescription($"Reduces Forest Hostility by {Mathf.Abs(ModConfig.HearthStormWardHostilityReduction.Value)} via reinforced Hearth wildfire beacons.", SystemLanguage.English);
@@ -260,7 +260,7 @@ namespace ATS_ImperialLogistics.Overtime
 
         private static Eremite.Model.EffectModel CreateRewardEffect(string shortName, string title, string description, GoodsTypes goodType, int amount)
         {
-            var builder = new GoodsEffectBuilder("com.dallatec.ats.imperiallogistics", shortName);
+            var builder = new GoodsEffectBuilder(Plugin.PluginGuid, shortName);
             builder.SetPositive(true);
             builder.SetDisplayName(title, SystemLanguage.English);
             builder.SetDescription(description, SystemLanguage.English);
@@ -289,7 +289,7 @@ namespace ATS_ImperialLogistics.Overtime
 
         private static OrderModel BuildGrandOrder(string shortName, string displayTitle, OrderLogic[] objectives, Eremite.Model.EffectModel primaryReward, Eremite.Model.EffectModel secondaryReward)
         {
-            var data = OrdersManager.New("com.dallatec.ats.imperiallogistics", shortName);
+            var data = OrdersManager.New(Plugin.PluginGuid, shortName);
             var model = data.Model;
             model.isActive = true;
             // The order cannot fail and has a single logics set, so GetLogics always returns the
@@ -299,7 +299,7 @@ namespace ATS_ImperialLogistics.Overtime
             model.excludeOnBiomes = Array.Empty<BiomeModel>();
             model.usabilityTags = Array.Empty<ModelTag>();
             model.requirements = Array.Empty<BaseModelRequirement>();
-            model.displayName = LocalizationManager.ToLocaText("com.dallatec.ats.imperiallogistics", shortName, "Title", displayTitle);
+            model.displayName = LocalizationManager.ToLocaText(Plugin.PluginGuid, shortName, "Title", displayTitle);
             model.hasCustomDeliverText = false;
 
             var logicsSet = new OrderLogicsSet
@@ -1423,11 +1423,11 @@ namespace ATS_ImperialLogistics.Overtime
             if (panel == null) return;
             if (!ModConfig.EnableImperialOvertime.Value || VanillaSaveConverter.IsRevertLocked || hearth == null || !hearth.IsFinished() || !IsInOvertime())
             {
-                ImperialUiHelper.HideDock(panel.transform, "ImperialLogistics_Dock");
+                ImperialUiHelper.HideDock(panel.transform, ImperialUiHelper.DefaultDockName);
                 return;
             }
 
-            var dock = ImperialUiHelper.GetOrCreatePanelHeaderDock(panel.transform, "ImperialLogistics_Dock");
+            var dock = ImperialUiHelper.GetOrCreatePanelHeaderDock(panel.transform, ImperialUiHelper.DefaultDockName);
             // The dock is shared with other panels. It is cleared and rebuilt on every render.
             dock.gameObject.SetActive(true);
             ImperialUiHelper.ClearChildren(dock);
@@ -1536,11 +1536,11 @@ namespace ATS_ImperialLogistics.Overtime
             // Automatons depend only on their own setting, not on overtime.
             if (!ModConfig.EnableWarehouseAutomatons.Value || VanillaSaveConverter.IsRevertLocked || storage == null || !storage.IsFinished())
             {
-                ImperialUiHelper.HideDock(panel.transform, "ImperialLogistics_Dock");
+                ImperialUiHelper.HideDock(panel.transform, ImperialUiHelper.DefaultDockName);
                 return;
             }
 
-            var dock = ImperialUiHelper.GetOrCreatePanelHeaderDock(panel.transform, "ImperialLogistics_Dock");
+            var dock = ImperialUiHelper.GetOrCreatePanelHeaderDock(panel.transform, ImperialUiHelper.DefaultDockName);
             dock.gameObject.SetActive(true);
             ImperialUiHelper.ClearChildren(dock);
 

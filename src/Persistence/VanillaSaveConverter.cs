@@ -146,7 +146,7 @@ namespace ATS_ImperialLogistics.Persistence
             // Nothing is drawn outside an active game.
             if (popup == null || !Svc.Active) return;
 
-            RectTransform dock = ImperialUiHelper.GetOrCreatePanelHeaderDock(popup.transform, "ImperialLogistics_Dock");
+            RectTransform dock = ImperialUiHelper.GetOrCreatePanelHeaderDock(popup.transform, ImperialUiHelper.DefaultDockName);
             dock.gameObject.SetActive(true);
 
             // Every render rebuilds the row from scratch; without clearing, each arm/cancel click

@@ -111,10 +111,10 @@ namespace ATS_ImperialLogistics.Roads
                 ApplyLiveConfigToModel();
 
                 // Localization strings
-                _highwayModel.displayName = LocalizationManager.ToLocaText("com.dallatec.ats.imperiallogistics", HighwayShortName, "DisplayName", "Imperial Highway", SystemLanguage.English);
+                _highwayModel.displayName = LocalizationManager.ToLocaText(Plugin.PluginGuid, HighwayShortName, "DisplayName", "Imperial Highway", SystemLanguage.English);
                 // This runs after ApplyLiveConfigToModel, so the stored text already shows the
                 // configured percentage. The Description postfix replaces it live later on.
-                var loca = LocalizationManager.ToLocaText("com.dallatec.ats.imperiallogistics", HighwayShortName, "Description", GetLiveDescriptionText(), SystemLanguage.English);
+                var loca = LocalizationManager.ToLocaText(Plugin.PluginGuid, HighwayShortName, "Description", GetLiveDescriptionText(), SystemLanguage.English);
 
                 // Set the private description field
                 AccessTools.Field(typeof(BuildingModel), "description")?.SetValue(_highwayModel, loca);

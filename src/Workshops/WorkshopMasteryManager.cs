@@ -88,10 +88,10 @@ namespace ATS_ImperialLogistics.Workshops
                 for (int targetLevel = baseLevel + 1; targetLevel <= 3; targetLevel++)
                 {
                     string cloneId = $"{SanitizeName(baseRecipe.Name)}_ImpG{targetLevel}";
-                    string yamlName = "com.dallatec.ats.imperiallogistics_" + cloneId;
+                    string yamlName = Plugin.PluginGuid + "_" + cloneId;
 
                     var gradedClone = CreateSteppedGradeClone(currentRecipe, targetLevel, gradeByLevel[targetLevel], yamlName);
-                    RecipeManager.AddRecipe("com.dallatec.ats.imperiallogistics", cloneId, gradedClone);
+                    RecipeManager.AddRecipe(Plugin.PluginGuid, cloneId, gradedClone);
 
                     // This is keyed by the recipe the player currently has: the vanilla name for
                     // the first step and the clone name after that. GetNextGradeRecipe therefore
@@ -121,23 +121,23 @@ namespace ATS_ImperialLogistics.Workshops
                 if (!string.IsNullOrEmpty(producedGood) && !OneStarByGood.ContainsKey(producedGood))
                 {
                     string baseCloneId = SanitizeName(highStarVanilla.Name) + "_ImpBaseG1";
-                    string baseYamlName = "com.dallatec.ats.imperiallogistics_" + baseCloneId;
+                    string baseYamlName = Plugin.PluginGuid + "_" + baseCloneId;
 
                     var downscaledBase = CreateDownscaledOneStarClone(highStarVanilla, grade1, baseYamlName);
-                    RecipeManager.AddRecipe("com.dallatec.ats.imperiallogistics", baseCloneId, downscaledBase);
+                    RecipeManager.AddRecipe(Plugin.PluginGuid, baseCloneId, downscaledBase);
 
                     OneStarByGood[producedGood] = downscaledBase;
                     CloneToVanillaRecipeName[downscaledBase.Name] = highStarVanilla.Name;
 
                     string cloneG2Id = baseCloneId + "_ImpG2";
-                    var g2Clone = CreateSteppedGradeClone(downscaledBase, 2, grade2, "com.dallatec.ats.imperiallogistics_" + cloneG2Id);
-                    RecipeManager.AddRecipe("com.dallatec.ats.imperiallogistics", cloneG2Id, g2Clone);
+                    var g2Clone = CreateSteppedGradeClone(downscaledBase, 2, grade2, Plugin.PluginGuid + "_" + cloneG2Id);
+                    RecipeManager.AddRecipe(Plugin.PluginGuid, cloneG2Id, g2Clone);
                     NextGradeLookup[downscaledBase.Name] = g2Clone;
                     CloneToVanillaRecipeName[g2Clone.Name] = highStarVanilla.Name;
 
                     string cloneG3Id = baseCloneId + "_ImpG3";
-                    var g3Clone = CreateSteppedGradeClone(g2Clone, 3, grade3, "com.dallatec.ats.imperiallogistics_" + cloneG3Id);
-                    RecipeManager.AddRecipe("com.dallatec.ats.imperiallogistics", cloneG3Id, g3Clone);
+                    var g3Clone = CreateSteppedGradeClone(g2Clone, 3, grade3, Plugin.PluginGuid + "_" + cloneG3Id);
+                    RecipeManager.AddRecipe(Plugin.PluginGuid, cloneG3Id, g3Clone);
                     NextGradeLookup[g2Clone.Name] = g3Clone;
                     CloneToVanillaRecipeName[g3Clone.Name] = highStarVanilla.Name;
 
@@ -640,11 +640,11 @@ namespace ATS_ImperialLogistics.Workshops
                 !workshop.IsFinished() ||
                 workshop.state?.recipes == null)
             {
-                ImperialUiHelper.HideDock(panel.transform, "ImperialLogistics_Dock");
+                ImperialUiHelper.HideDock(panel.transform, ImperialUiHelper.DefaultDockName);
                 return;
             }
 
-            var dock = ImperialUiHelper.GetOrCreatePanelHeaderDock(panel.transform, "ImperialLogistics_Dock");
+            var dock = ImperialUiHelper.GetOrCreatePanelHeaderDock(panel.transform, ImperialUiHelper.DefaultDockName);
             dock.gameObject.SetActive(true);
             // The dock is rebuilt from scratch on every call, so old buttons are cleared first.
             ImperialUiHelper.ClearChildren(dock);
